@@ -287,7 +287,7 @@ namespace VendconnectTestApp
         /// </summary>
         public static int NumberAuthTypesProvided(PacketFromReader packet)
         {
-            if (packet._command != CommandsFromReader.AuthRequest)
+            if (packet._command != CommandsFromReader.Identity)
             {
                 throw new ArgumentException(InvalidCommandMessage, "packet");
             }
@@ -298,7 +298,7 @@ namespace VendconnectTestApp
 
         public static string ExtractPrimaryAuth(PacketFromReader packet)
         {
-            if (packet._command != CommandsFromReader.AuthRequest)
+            if (packet._command != CommandsFromReader.Identity)
             {
                 throw new ArgumentException(InvalidCommandMessage, "packet");
             }
@@ -309,7 +309,7 @@ namespace VendconnectTestApp
 
         public static string ExtractSecondaryAuth(PacketFromReader packet)
         {
-            if (packet._command != CommandsFromReader.AuthRequest)
+            if (packet._command != CommandsFromReader.Identity)
             {
                 throw new ArgumentException(InvalidCommandMessage, "packet");
             }
@@ -320,7 +320,7 @@ namespace VendconnectTestApp
         }
         public static string ExtractTertiaryAuth(PacketFromReader packet)
         {
-            if (packet._command != CommandsFromReader.AuthRequest)
+            if (packet._command != CommandsFromReader.Identity)
             {
                 throw new ArgumentException(InvalidCommandMessage, "packet");
             }
