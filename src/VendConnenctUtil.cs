@@ -249,14 +249,14 @@ namespace VendconnectTestApp
                     return 9;
 
                 case CommandsToReader.VendDenied:
-                    // Example: 9 + 32 = 41 characters when a message packet is sent.
-                    return 9 + VendConnenctUtil.dislpayMessageLength;
+                    // 9 + 32 message + 2 display-time digits = 43 characters when a message packet is sent.
+                    return 9 + VendConnenctUtil.dislpayMessageLength + 2;
 
                 case CommandsToReader.VendApproved:
                     return 9;
 
                 case CommandsToReader.Message:
-                    return 9 + VendConnenctUtil.dislpayMessageLength;
+                    return 9 + VendConnenctUtil.dislpayMessageLength + 2;
 
                 case CommandsToReader.EndSession:
                     return 9;
