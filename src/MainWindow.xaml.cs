@@ -140,8 +140,9 @@ namespace VendconnectTestApp
             // save current settings
             WriteSettings();
 
-            // dump conversation log
-            DumpCurrentSessionToFile();
+            // dump conversation log, when enabled in the log settings window
+            if (_userSettings.EnableLogging)
+                DumpCurrentSessionToFile();
 
             System.Console.WriteLine("VC application closed successfully");
         }
