@@ -38,7 +38,8 @@ namespace VendconnectTestApp.Tests
         [Fact]
         public void DeniedAuthenticationAnswersVendDeniedWithZeroBalance()
         {
-            var rig = new TestRig(47103, balance: 500, configure: s => s.DenyNextAuthenticationOverride = true);
+            var rig = new TestRig(47103, balance: 500);
+            rig.Settings.DenyNextAuthenticationOverride = true;
             using (Reader reader = rig.Connect())
             {
                 Assert.Equal("001;D+00000\r\n", reader.Ask("001,I,12345\r\n"));

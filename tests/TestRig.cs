@@ -19,10 +19,9 @@ namespace VendconnectTestApp.Tests
         public readonly string LogFile = Path.GetTempFileName();
         readonly BlockingCollection<string> _errors = new BlockingCollection<string>();
 
-        public TestRig(int port, int balance, Action<Settings> configure = null)
+        public TestRig(int port, int balance)
         {
             Settings = new Settings { ListeningPort = port, VendPrice = 150 };
-            configure?.Invoke(Settings);
             User = new User("TestUser", balance);
             Server = new VendconnectTestServer(Settings.ListeningPort, Settings, User, new Logging(LogFile));
             Server.networking.ErrorEvent += _errors.Add;
