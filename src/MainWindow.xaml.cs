@@ -414,8 +414,8 @@ namespace VendconnectTestApp
                 // remove the command terminator from the output text and display packet
                 String packetTrimmed = packetRaw.RawData.TrimEnd(Packet.Terminator.ToCharArray());
 
-                // update the raw packet data text box
-                TxRawOutput.Text = packetTrimmed;
+                // update the raw packet data text box of the packet's direction
+                (packetRaw is PacketFromReader ? RxRawOutput : TxRawOutput).Text = packetTrimmed;
 
                     if (packetTrimmed.Equals(Packet.Terminator)) {
                     Console.WriteLine("Got an empty packet");
