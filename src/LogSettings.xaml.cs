@@ -17,6 +17,7 @@ namespace VendconnectTestApp
         {
             _settings = settings;
             InitializeComponent();
+            EnableLoggingCheckbox.IsChecked = _settings.EnableLogging;
         }
 
         private Settings _settings;
