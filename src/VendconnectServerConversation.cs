@@ -17,7 +17,7 @@ namespace VendconnectTestApp
         /// <summary>
         /// Legal transitions are enforced in _handleIncomingCommand: Identity only from initial or
         /// sessionComplete, VendRequest only once authenticated, VendSuccess only during
-        /// vendSession, VendFailed during vendSession or error.
+        /// vendSession, VendFailed during vendSession or, once a user is set, error.
         /// </summary>
         private enum ConversationStates
         {
@@ -211,8 +211,9 @@ namespace VendconnectTestApp
                         break;
                     case CommandsFromReader.VendFailed:
                         // VendFailed is also allowed from error so that a reader that reported a
-                        // fault mid-vend can still close the session with EndSession.
-                        if(_conversationState == ConversationStates.vendSession || _conversationState == ConversationStates.error)
+                        // fault mid-vend can still close the session with EndSession; an error
+                        // before identifying leaves no user, so that VendFailed is out of sequence.
+                        if(_conversationState == ConversationStates.vendSession || (_conversationState == ConversationStates.error && _currentUser != null))
                         {
                             VendFailed(packet);
                         }

@@ -86,6 +86,16 @@ namespace VendconnectTestApp.Tests
                 // Still open: VendFailed closes a session that is in the error state.
                 Assert.Equal("001;E+00500\r\n", reader.Ask("001,F,001.50,1A\r\n"));
             }
+
+            using (Reader reader = rig.Connect())
+            {
+                // An error before identifying leaves no session for VendFailed to close.
+                reader.Send("001,X,B\r\n");
+                rig.NextError();
+                reader.Send("001,F,001.50,1A\r\n");
+                Assert.Equal("", reader.Read());
+                Assert.Contains("Command out of sequence", rig.NextError());
+            }
         }
 
         [Fact]
