@@ -34,8 +34,8 @@ namespace VendconnectTestApp
         {
             _currentServer = currentServer;
             _settings = currentServer.settings;
-            ipAddress = LocalIPAddress();
-            // ipAddress is null when no network is available, so this call throws in that case.
+            // With no network or no IPv4 address, the server listens on loopback.
+            ipAddress = LocalIPAddress() ?? IPAddress.Loopback;
             Console.WriteLine("Local IP address detected as: {0} ", ipAddress.ToString());
         }
 
@@ -96,15 +96,18 @@ namespace VendconnectTestApp
         public void ListeningLoop()
         {
             TcpClient socket = null;
+            TcpListener listener = _listener;
             try
             { 
                     VendconnectServerConversation conversation = null;
                     while (_listeningEnabled)
                     {
                         Console.WriteLine("waiting for incoming connection");
-                        socket = _listener.AcceptTcpClient();
+                        socket = listener.AcceptTcpClient();
                         Console.WriteLine("Connection established");
                         conversation = new VendconnectServerConversation(socket, _currentServer);
+                        // The conversation owns the client from here, so stopping leaves it open.
+                        socket = null;
                         conversation.ErrorEvent += ExecErrorEvent;
                         conversation.PacketRecievedEvent += ExecPacketRecievedEvent;
                         conversation.PacketSentEvent += ExecPacketSentEvent;
@@ -122,9 +125,14 @@ namespace VendconnectTestApp
             {
                 Console.WriteLine("SocketException: {0}", e);
             }
+            catch (InvalidOperationException e)
+            {
+                // StopListening ran between the flag check and the accept call.
+                Console.WriteLine("InvalidOperationException: {0}", e);
+            }
             finally
             {
-                // Closes only the most recently accepted client.
+                // Closes a client that was accepted but not handed to a conversation.
                 if (socket != null)
                     socket.Close();
             }

@@ -99,13 +99,19 @@ namespace VendconnectTestApp.Tests
         }
 
         [Fact]
-        public void StoppedServerRefusesConnections()
+        public void StoppedServerRefusesNewConnectionsAndKeepsOpenOnes()
         {
             var rig = new TestRig(47106, balance: 500);
-            // Lets the accept loop block before the listener stops.
-            Thread.Sleep(200);
-            rig.Server.Stop();
-            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, 47106));
+            using (Reader reader = rig.Connect())
+            {
+                Assert.Equal("001;S+00500\r\n", reader.Ask("001,I,12345\r\n"));
+                // Lets the accept loop block before the listener stops.
+                Thread.Sleep(200);
+                rig.Server.Stop();
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, 47106));
+                // The reader that was already connected keeps its conversation.
+                Assert.Equal("001;A+00500\r\n", reader.Ask("001,R,001.50,1A\r\n"));
+            }
         }
     }
 }
