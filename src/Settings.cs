@@ -259,12 +259,12 @@ namespace VendconnectTestApp
         string _vendDeniedMessage = null;
 
         /// <summary>
-        /// Only warns, by showing a message box; the value is kept anyway. Null throws for the
-        /// original hardware.
+        /// Only warns, by showing a message box; the value is kept anyway. Null, which brings back
+        /// the default, is not checked.
         /// </summary>
         void _CheckMessageLength(string message)
         {
-            if (HardwareVersion == ReaderHardwareType.FirstGeneration && message.Length != 32)
+            if (HardwareVersion == ReaderHardwareType.FirstGeneration && message != null && message.Length != 32)
             {
                     string errorText = string.Format("The first generation reader hardware requires a message length of exactly 32 characters. The supplied message is {0} characters in length. This may cause errors from the reader.", message.Length);
                     MessageBox.Show(errorText,"Compatibility warning");
