@@ -196,6 +196,7 @@ namespace VendconnectTestApp
             returnString.Append(" Balance: " + _balance);
             if (_message != null)
             {
+                returnString.Append(" Message: " + _message);
                 returnString.Append(" Display time: " + _timeToDisplay);
             }
             
