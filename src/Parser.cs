@@ -151,7 +151,7 @@ namespace VendconnectTestApp
 
             if (VendConnenctUtil.CommandContainsMessage(command))
             {
-                packet._message = nonReaderIDPart.Substring(7, 32);
+                packet._message = nonReaderIDPart.Substring(7, VendConnenctUtil.dislpayMessageLength);
                 packet._timeToDisplay = Convert.ToInt32(nonReaderIDPart.Substring(39, 2));
             }
             else

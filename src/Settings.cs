@@ -264,7 +264,7 @@ namespace VendconnectTestApp
         /// </summary>
         void _CheckMessageLength(string message)
         {
-            if (HardwareVersion == ReaderHardwareType.FirstGeneration && message != null && message.Length != 32)
+            if (HardwareVersion == ReaderHardwareType.FirstGeneration && message != null && message.Length != VendConnenctUtil.dislpayMessageLength)
             {
                     string errorText = string.Format("The first generation reader hardware requires a message length of exactly 32 characters. The supplied message is {0} characters in length. This may cause errors from the reader.", message.Length);
                     MessageBox.Show(errorText,"Compatibility warning");
