@@ -66,7 +66,7 @@ namespace VendconnectTestApp
             {
                 // Assumes the second top-level node is the manifest root and its first child
                 // carries the version attribute.
-                strVersion = xdoc.ChildNodes[1].ChildNodes[0].Attributes.GetNamedItem("version").Value.ToString();
+                strVersion = xdoc.ChildNodes[1].ChildNodes[0].Attributes.GetNamedItem("version").Value;
             }
 
             // If the manifest has no child nodes, the string stays empty and the Version
@@ -400,14 +400,14 @@ namespace VendconnectTestApp
                     var packet = packetRaw as PacketFromReader;
                     prefix = "Rx: ";
                     outputColor = _rxOutputColor;
-                    displayCommand = VendconnectTestApp.VendConnenctUtil.CommandToString(packet._command);
+                    displayCommand = VendConnenctUtil.CommandToString(packet._command);
                     packetInfoStr = packet.PacketInfoToString();
                 } else
                 {
                     var packet = packetRaw as PacketToReader;
                     prefix = "Tx: ";
                     outputColor = _txOutputColor;
-                    displayCommand = VendconnectTestApp.VendConnenctUtil.CommandToString(packet._command);
+                    displayCommand = VendConnenctUtil.CommandToString(packet._command);
                     packetInfoStr = packet.PacketInfoToString();
                 }
 

@@ -69,7 +69,7 @@ namespace VendconnectTestApp
             // (do not include dectreader bite or terminator)
             if (parts.Length == 2)
             {
-                packet._data = null;;
+                packet._data = null;
             }
             else // we have a message portion
             {

@@ -163,7 +163,7 @@ namespace VendconnectTestApp
                 ExecInformationalEvent("xPort reset recieved");
                 return;
             }
-            else if (rawString.ToString().StartsWith(_xPortString))
+            else if (rawString.StartsWith(_xPortString))
             {
                 Console.WriteLine("xPort string recieved");
                 rawString = rawString.Remove(0, _xPortString.Length);
